@@ -382,7 +382,7 @@ namespace smnetjs
 						}
 						else
 						{
-							if (parami >= args.Length && parameter.IsOptional)
+							if (_args_k >= args.Length && parameter.IsOptional)
 							{
 								Array.Resize(ref gargs, _args_k + (_argi + 1));
 
@@ -530,7 +530,7 @@ namespace smnetjs
 						}
 						else
 						{
-							if (parami >= args.Length && parameter.IsOptional)
+							if (_args_k >= args.Length && parameter.IsOptional)
 							{
 								Array.Resize(ref gargs, _args_k + (_argi + 1));
 
