@@ -98,9 +98,10 @@ namespace smnetjs
 		static int Report(JSContext* cx, JavaScriptException e)
 		{
 			IntPtr message = Marshal.StringToCoTaskMemUTF8(e.Message);
-			if (C(cx).reporter != null)
+			JSErrorReporter reporter = C(cx).reporter;
+			if (reporter != null)
 			{
-				C(cx).reporter(cx, (sbyte*)message, IntPtr.Zero);
+				reporter(cx, (sbyte*)message, IntPtr.Zero);
 			}
 			Marshal.FreeCoTaskMem(message);
 			return 0;
