@@ -1,6 +1,6 @@
 // Stand-in for SpiderMonkey 1.8.5's C API (mozjs185), which no registry serves: the calls smnetjs
 // makes, under their 1.8.5 names, running the scripts on Jint. A jsval, JSObject*, JSString* or
-// JSFunction* is an index into one table of Jint values; a JSContext* indexes a list of engines.
+// JSFunction* is an index into one table of Jint values; a JSContext* indexes a list of contexts, one Jint engine each.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
