@@ -345,7 +345,7 @@ namespace smnetjs
 						{
 							param_array_type = parameter.ParameterType.GetElementType();
 
-							Array array = Array.CreateInstance(param_array_type, args.Length - _args_k);
+							Array array = Array.CreateInstance(param_array_type, Math.Max(args.Length - _args_k, 0));
 
 							for (int _k = 0, _l = _args_k; _l < args.Length; ++_l, ++_k)
 							{
@@ -493,7 +493,7 @@ namespace smnetjs
 						{
 							param_array_type = parameter.ParameterType.GetElementType();
 
-							Array array = Array.CreateInstance(param_array_type, args.Length - _args_k);
+							Array array = Array.CreateInstance(param_array_type, Math.Max(args.Length - _args_k, 0));
 
 							for (int _k = 0, _l = _args_k; _l < args.Length; ++_l, ++_k)
 							{

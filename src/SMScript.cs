@@ -18,7 +18,8 @@ namespace smnetjs
 			mRuntime = runtime;
 			mName = name;
 			mContext = SM.JS_NewContext(runtime.mRuntime, 8192);
-			mGlobal = SM.JS_GetGlobalObject(mContext);
+			mGlobal = SM.JS_NewCompartmentAndGlobalObject(mContext, null, null);
+			SM.JS_InitStandardClasses(mContext, mGlobal);
 		}
 
 		public String Name

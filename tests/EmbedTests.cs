@@ -18,6 +18,11 @@ public class Point
 		Y = y;
 	}
 
+	public Point(Point from, int d = 0, params String[] names) : this(from.X + d, from.Y + d)
+	{
+		Name = String.Join(",", names);
+	}
+
 	[SMConstructor(Script = true)]
 	public Point(SMScript script, String name)
 	{
@@ -54,8 +59,12 @@ public class Point
 		return sum;
 	}
 
-	public static int Max(int a, int b = 7)
+	public static int Max(int a, int b = 7, params int[] more)
 	{
+		foreach (int value in more)
+		{
+			a = Math.Max(a, value);
+		}
 		return Math.Max(a, b);
 	}
 
@@ -135,6 +144,7 @@ public class EmbedTests
 		Assert.Equal("(13, 14)", s.Eval("p.Add(10).ToString()"));
 		Assert.Equal("double", s.Eval("p.Add(0.5)"));
 		Assert.Equal("s/a", s.Eval("new Point('a').Name"));
+		Assert.Equal("(3, 4)", s.Eval("new Point(p).ToString()"));
 		Assert.Equal(true, s.Eval("p.Self() === p.Self() && p.Self() === p"));
 		var point = new Point(1, 2);
 		Assert.Equal("(1, 2)", ((SMFunction)s.Eval("(function (q) { return q.ToString() })")).Invoke(point));

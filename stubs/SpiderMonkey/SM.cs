@@ -32,7 +32,7 @@ namespace smnetjs
 	{
 		class Context
 		{
-			public Engine engine = new Engine();
+			public Engine engine;
 			public JSErrorReporter reporter;
 		}
 
@@ -131,9 +131,15 @@ namespace smnetjs
 			error = Marshal.PtrToStringUTF8((IntPtr)message);
 		}
 
-		public static JSObject* JS_GetGlobalObject(JSContext* cx)
+		public static JSObject* JS_NewCompartmentAndGlobalObject(JSContext* cx, void* clasp, void* principals)
 		{
+			C(cx).engine = new Engine();
 			return (JSObject*)Box(E(cx).Global);
+		}
+
+		public static int JS_InitStandardClasses(JSContext* cx, JSObject* obj)
+		{
+			return 1;
 		}
 
 		public static JSObject* JS_NewObject(JSContext* cx, void* clasp, JSObject* proto, JSObject* parent)
