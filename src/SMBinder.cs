@@ -27,19 +27,19 @@ namespace smnetjs
 				}
 				else
 				{
-					return (Delegate)null;
+					return null;
 				}
 			}
 			else
 			{
 				if (args.Length != 1)
 				{
-					return (Delegate)null;
+					return null;
 				}
 				result = args[0];
 				if (Interop.ChangeType(script, ref result, typeof(SMFunction)) == false)
 				{
-					return (Delegate)null;
+					return null;
 				}
 			}
 			return BindToDelegate(script, delegateType, (SMFunction)result);
@@ -49,7 +49,7 @@ namespace smnetjs
 		{
 			if (delegateType.IsAbstract)
 			{
-				return (Delegate)null;
+				return null;
 			}
 
 			MethodInfo delegateInvoke = delegateType.GetMethod("Invoke");
@@ -113,13 +113,11 @@ namespace smnetjs
 			}
 
 			var gargs = proto.type.GetGenericArguments();
-			object[] nargs = GetGenericArguments(script, ref gargs, args);
+			args = GetGenericArguments(script, ref gargs, args);
 
-			args = nargs;
-
-			if (nargs == null)
+			if (args == null)
 			{
-				return (ConstructorInfo)null;
+				return null;
 			}
 
 			return BindToConstructor(script, proto.ReflectGenericConstructors(gargs), ref args);
@@ -133,9 +131,7 @@ namespace smnetjs
 				{
 					var pair = ctors[j];
 					ConstructorInfo constructor = pair.Method;
-					Byte explicitConvertion = ((c == 0) ? (Byte)1 : (Byte)0);
-
-					result = ConvertArguments(script, constructor, pair.Attribute, args, explicitConvertion != 0);
+					result = ConvertArguments(script, constructor, pair.Attribute, args, c == 0);
 
 					if (result != null)
 					{
@@ -159,7 +155,7 @@ namespace smnetjs
 			{
 				method = BindToMethod(script, proto.functions[name], ref args);
 
-				if (method == (MethodInfo)null)
+				if (method == null)
 				{
 					// we will check the static functions too, in case we are searching for an extension method, provided by an extension class.
 					method = BindToMethod(script, proto.sfunctions[name], ref args);
@@ -171,7 +167,7 @@ namespace smnetjs
 
 				method = BindToMethod(script, proto.ReflectGenericFunctions(type_args, false)[name], ref args);
 
-				if (method == (MethodInfo)null)
+				if (method == null)
 				{
 					// we will check the static functions too, in case we are searching for an extension method, provided by an extension class.
 					method = BindToMethod(script, proto.ReflectGenericFunctions(type_args, true)[name], ref args);
@@ -185,7 +181,7 @@ namespace smnetjs
 		{
 			if (funcs == null)
 			{
-				return (MethodInfo)null;
+				return null;
 			}
 
 			object[] result = null;
@@ -216,9 +212,7 @@ namespace smnetjs
 						result = oldArgs;
 					}
 
-					byte _explicit = (i == 0) ? (byte)1 : (byte)0;
-
-					result = ConvertArguments(script, method, pair.Attribute, result, _explicit != 0);
+					result = ConvertArguments(script, method, pair.Attribute, result, i == 0);
 
 					if (result != null)
 					{
@@ -235,14 +229,12 @@ namespace smnetjs
 				}
 			}
 
-			return (MethodInfo)null;
+			return null;
 		}
 
 		public static object[] GetGenericArguments(SMScript script, ref Type[] gargs, object[] args)
 		{
-			int cargs = gargs.Length;
-
-			if (cargs > args.Length)
+			if (gargs.Length > args.Length)
 			{
 				return null;
 			}
@@ -268,7 +260,7 @@ namespace smnetjs
 
 				ngtype = script.mRuntime.FindType(gtype_name);
 
-				if (ngtype == (Type)null)
+				if (ngtype == null)
 				{
 					return null;
 				}
