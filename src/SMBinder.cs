@@ -53,55 +53,53 @@ namespace smnetjs
 			}
 
 			MethodInfo delegateInvoke = delegateType.GetMethod("Invoke");
-			MethodInfo findInbound = func.GetType().GetMethod("Invoke", BindingFlags.Public | BindingFlags.Instance);
-			MethodInfo UnboxMethod = typeof(Interop).GetMethod("ChangeType");
+			MethodInfo funcInvoke = func.GetType().GetMethod("Invoke", BindingFlags.Public | BindingFlags.Instance);
+			MethodInfo changeType = typeof(Interop).GetMethod("ChangeType");
 
-			IEnumerable<ParameterExpression> verboseParams = CreateArguments(delegateInvoke.GetParameters());
+			IEnumerable<ParameterExpression> parameters = CreateArguments(delegateInvoke.GetParameters());
 
-			ConstantExpression ConstFunc = Expression.Constant(func);
+			ConstantExpression constFunc = Expression.Constant(func);
 			ParameterExpression argsArray = Expression.Parameter(typeof(object[]), "args");
 			ParameterExpression objRet = Expression.Parameter(typeof(object), "retval");
-			ParameterExpression kosher = Expression.Parameter(typeof(bool), "succeess");
+			ParameterExpression success = Expression.Parameter(typeof(bool), "success");
 
-			Func<ParameterExpression, UnaryExpression> selectArgsKeys = SelectArguments;
-
-			LambdaExpression booleanLambda = null;
+			LambdaExpression lambda;
 
 			if (delegateInvoke.ReturnType == typeof(void))
 			{
-				booleanLambda = Expression.Lambda(delegateType, Expression.Block(new ParameterExpression[] { argsArray }, new Expression[]
+				lambda = Expression.Lambda(delegateType, Expression.Block(new ParameterExpression[] { argsArray }, new Expression[]
 						{
-							Expression.Assign(argsArray, Expression.NewArrayInit(typeof(object), verboseParams.Select(selectArgsKeys))),
-							Expression.Call(ConstFunc, findInbound, new Expression[]
+							Expression.Assign(argsArray, Expression.NewArrayInit(typeof(object), parameters.Select(SelectArguments))),
+							Expression.Call(constFunc, funcInvoke, new Expression[]
 							{
 							  argsArray
 							})
-						}), verboseParams);
+						}), parameters);
 			}
 			else
 			{
-				booleanLambda = Expression.Lambda(delegateType, Expression.Block(new ParameterExpression[]
+				lambda = Expression.Lambda(delegateType, Expression.Block(new ParameterExpression[]
 						  {
 						  argsArray,
 						  objRet,
-						  kosher,
+						  success,
 						  }, new Expression[]
 					{
 						// create the script arguments
-						Expression.Assign(argsArray, Expression.NewArrayInit(typeof(object), verboseParams.Select(selectArgsKeys))),
+						Expression.Assign(argsArray, Expression.NewArrayInit(typeof(object), parameters.Select(SelectArguments))),
 
 						// call the script function
-						Expression.Assign(objRet, Expression.Call(ConstFunc, findInbound, new Expression[] { argsArray })),
+						Expression.Assign(objRet, Expression.Call(constFunc, funcInvoke, new Expression[] { argsArray })),
 						// code to try to convert to the res type
-						Expression.Assign(kosher, Expression.Call(UnboxMethod, Expression.Constant(script), objRet, Expression.Constant(delegateInvoke.ReturnType))),
+						Expression.Assign(success, Expression.Call(changeType, Expression.Constant(script), objRet, Expression.Constant(delegateInvoke.ReturnType))),
 						// couldn't convert the bound type to the res type.
 						// so now we will return the default type.
-						Expression.IfThen(Expression.IsFalse(kosher), Expression.Assign(objRet, Expression.Convert(Expression.Default(delegateInvoke.ReturnType), typeof(object)))),
+						Expression.IfThen(Expression.IsFalse(success), Expression.Assign(objRet, Expression.Convert(Expression.Default(delegateInvoke.ReturnType), typeof(object)))),
 						// convert to the return type
 						Expression.Convert(objRet, delegateInvoke.ReturnType)
-					}), verboseParams);
+					}), parameters);
 			}
-			return booleanLambda.Compile();
+			return lambda.Compile();
 		}
 
 
