@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Linq.Expressions;
-using System.Runtime.InteropServices;
 
 namespace smnetjs
 {
@@ -276,7 +275,7 @@ namespace smnetjs
 			return parg;
 		}
 
-		public static object[] ConvertArguments(SMScript script, MethodInfo method, SMMethod attribute, object[] args, [MarshalAs(UnmanagedType.U1)] Boolean _explicit)
+		public static object[] ConvertArguments(SMScript script, MethodInfo method, SMMethod attribute, object[] args, Boolean _explicit)
 		{
 			object[] gargs = null;
 			ParameterInfo[] parameters = method.GetParameters();
@@ -423,7 +422,7 @@ namespace smnetjs
 			return null;
 		}
 
-		public static object[] ConvertArguments(SMScript script, ConstructorInfo constructor, SMConstructor attribute, object[] args, [MarshalAs(UnmanagedType.U1)] Boolean _explicit)
+		public static object[] ConvertArguments(SMScript script, ConstructorInfo constructor, SMConstructor attribute, object[] args, Boolean _explicit)
 		{
 			object[] gargs = null;
 			ParameterInfo[] parameters = constructor.GetParameters();

@@ -2,13 +2,11 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Runtime.InteropServices;
 
 namespace smnetjs
 {
     static class TypeInfo
     {
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsStatic(PropertyInfo prop)
         {
             MethodInfo backing;
@@ -23,31 +21,26 @@ namespace smnetjs
             return backing.IsStatic;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsStatic(EventInfo _event)
         {
             return _event.GetAddMethod(true).IsStatic;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsStatic(Type type)
         {
             return (type.IsAbstract && type.IsSealed);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsDelegate(Type type)
         {
             return typeof(System.Delegate).IsAssignableFrom(type);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsDisposable(Type type)
         {
             return typeof(IDisposable).IsAssignableFrom(type);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsParamArray(ParameterInfo param)
         {
             var attribute = from attrib in param.GetCustomAttributes(typeof(ParamArrayAttribute), false)
@@ -82,7 +75,6 @@ namespace smnetjs
             return default(T);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool InheritsFrom<T>(Type type)
         {
             return typeof(T).IsAssignableFrom(type);
