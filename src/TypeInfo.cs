@@ -49,9 +49,9 @@ namespace smnetjs
             return (attribute.Count() > 0);
         }
 
-        public static T GetAttribute<T>(MemberInfo type)
+        public static T GetAttribute<T>(MemberInfo member)
         {
-            var attribute = from attrib in type.GetCustomAttributes(typeof(T), false)
+            var attribute = from attrib in member.GetCustomAttributes(typeof(T), false)
                             where attrib is T
                             select (T)attrib;
 
