@@ -240,7 +240,7 @@ namespace smnetjs
 
 			for (int j = 0; j < gargs.Length; ++j)
 			{
-				Type ngtype = null;
+				Type type = null;
 				object value = args[j];
 
 				if (value == null)
@@ -255,14 +255,14 @@ namespace smnetjs
 
 				String gtype_name = ((SMFunction)value).GetName();
 
-				ngtype = script.mRuntime.FindType(gtype_name);
+				type = script.mRuntime.FindType(gtype_name);
 
-				if (ngtype == null)
+				if (type == null)
 				{
 					return null;
 				}
 
-				_gargs[j] = ngtype;
+				_gargs[j] = type;
 			}
 
 			gargs = _gargs;
